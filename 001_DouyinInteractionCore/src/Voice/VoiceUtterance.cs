@@ -1,0 +1,3 @@
+namespace DouyinInteraction.Core.Voice;
+
+public sealed record VoiceUtterance(string Text, long SpeechEndedAt);
