@@ -87,7 +87,7 @@ public partial class RenewalWindow : Window
         try
         {
             _order = await _renewalClient.CreateOrderAsync(
-                item.Plan,
+                item.Plan.Plan,
                 _deviceFingerprintProvider(),
                 _currentTokenProvider(),
                 _clientVersion,

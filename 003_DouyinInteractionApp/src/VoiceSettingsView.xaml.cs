@@ -120,7 +120,7 @@ public partial class VoiceSettingsView : UserControl
                 RuleKey = key,
                 Questions = string.Join("；", rule.Keywords),
                 Answer = rule.Reply,
-                Mode = binding?.Mode ?? VoiceReplyMode.SandboxDefault,
+                Mode = binding?.Mode ?? VoiceReplyMode.Text,
                 AudioFile = binding?.AudioFile ?? "",
                 AudioName = binding?.AudioName ?? ""
             });
@@ -189,13 +189,13 @@ public partial class VoiceSettingsView : UserControl
                 _ => _savedSettings with
                 {
                     ReplyEnabled = _editor.ReplyEnabled,
-                    Replies = _editor.Replies.Where(row => row.Mode != VoiceReplyMode.SandboxDefault || row.AudioFile.Length > 0)
+                    Replies = _editor.Replies.Where(row => row.Mode != VoiceReplyMode.Text || row.AudioFile.Length > 0)
                         .Select(row => new VoiceReplyBinding(row.RuleKey, row.Mode, row.AudioFile, row.AudioName)).Concat(_orphanBindings).ToArray()
                 }
             };
             _voice.Store.Validate(settings);
             // A saved setting must never reference a private recording that is absent from its user folder.
-            foreach (var audio in settings.Replies.Where(r => r.Mode != VoiceReplyMode.SandboxDefault).Select(r => r.AudioFile)
+            foreach (var audio in settings.Replies.Where(r => r.Mode != VoiceReplyMode.Text).Select(r => r.AudioFile)
                          .Concat(settings.Commands.Where(c => c.Enabled).Select(c => c.AudioFile)))
             {
                 if (!File.Exists(_voice.Store.ResolveAudio(audio))) throw new IOException("录音文件不存在，请重新选择录音后保存。");

@@ -35,7 +35,7 @@ public static class PlatformEnvironmentMigrator
 
     private static IEnumerable<string> LegacySourceRoots(string workspaceRoot, PlatformDescriptor platform)
     {
-        if (platform.Kind == PlatformKind.Douyin)
+        if (platform.Kind == PlatformKind.DouyinEcommerce)
         {
             yield return Path.Combine(workspaceRoot, "app_data");
             yield return workspaceRoot;

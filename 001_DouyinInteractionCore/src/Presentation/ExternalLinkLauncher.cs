@@ -1,10 +1,5 @@
 namespace DouyinInteraction.Core.Presentation;
 
-public interface IExternalLinkLauncher
-{
-    Task OpenAsync(string url, CancellationToken cancellationToken);
-}
-
 /// <summary>
 /// Shared instance that ignores the url and completes at once.
 /// </summary>

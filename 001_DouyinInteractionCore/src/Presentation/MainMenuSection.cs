@@ -12,6 +12,6 @@ public enum MainMenuSection
     MinorInteraction,
     CommerceTools,
     VoiceControl,
-    VoiceReply,
+    VoiceReplies,
     AudioSettings
 }

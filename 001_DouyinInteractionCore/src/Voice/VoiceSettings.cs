@@ -1,7 +1,5 @@
 namespace DouyinInteraction.Core.Voice;
 
-public enum VoiceReplyMode { Text, Audio }
-
 public sealed record VoiceReplyBinding(string RuleKey, VoiceReplyMode Mode, string AudioFile, string AudioName = "");
 
 public sealed record VoiceCommandRule(

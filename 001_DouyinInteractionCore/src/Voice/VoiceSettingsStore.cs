@@ -108,8 +108,8 @@ public sealed class VoiceSettingsStore
         foreach (var reply in settings.Replies)
         {
             if (!Enum.IsDefined(reply.Mode) || string.IsNullOrWhiteSpace(reply.RuleKey)) throw new InvalidDataException("语音回复规则无效。");
-            // Only mode None may skip an audio file.
-            if (reply.Mode != VoiceReplyMode.None) ResolveAudio(reply.AudioFile);
+            // Only text mode may skip an audio file.
+            if (reply.Mode != VoiceReplyMode.Text) ResolveAudio(reply.AudioFile);
         }
         foreach (var command in settings.Commands)
         {
