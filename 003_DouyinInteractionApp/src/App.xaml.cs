@@ -27,6 +27,14 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // A window's async click handler that fails (a login without a live-room link, say) shows
+        // its message instead of ending the program.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            Program.Diagnostics.WriteCrash("Dispatcher", args.Exception);
+            MessageBox.Show(args.Exception.Message, "财神场控大师", MessageBoxButton.OK, MessageBoxImage.Warning);
+            args.Handled = true;
+        };
         try
         {
             Program.DataLocation = AppDataLocation.Resolve(AppContext.BaseDirectory);
