@@ -20,7 +20,7 @@ public static partial class LiveRoomTargetNormalizer
         if (!link.Success || !Uri.TryCreate(link.Value, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
             return "";
         var desktop = DouyinLocalLiveRoomTarget.NormalizeResolvedDesktopUrl(uri.GetLeftPart(UriPartial.Path));
-        return desktop.Length > 0 ? desktop : uri.ToString();
+        return desktop.Length > 0 ? desktop : uri.AbsoluteUri;
     }
 
     [GeneratedRegex(@"(?:^|[?&\s])room_id=(\d{5,})(?:$|[&#\s])")]

@@ -172,13 +172,14 @@ public sealed class AppUpdateService : IUpdateService
     private static bool HasPackageMetadata(UpdateManifest manifest)
     {
         // The package URL is optional, but when present it must be absolute https. The size must
-        // be positive and the hash exactly 64 hex characters, in either case.
+        // be positive and the hash exactly 64 hex characters, in either case; a null hash (JSON
+        // null) fails the check.
         if (!string.IsNullOrWhiteSpace(manifest.PackageUrl) &&
             (!Uri.TryCreate(manifest.PackageUrl, UriKind.Absolute, out var packageUri) ||
              !string.Equals(packageUri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)))
             return false;
         return manifest.PackageSize > 0 &&
-               manifest.PackageSha256.Length == 64 &&
+               manifest.PackageSha256?.Length == 64 &&
                manifest.PackageSha256.All(IsHex);
     }
 
