@@ -95,12 +95,21 @@ public sealed class HttpLicenseClient : ILicenseClient
 
         var payload = await response.Content.ReadFromJsonAsync<LicenseResponse>(JsonOptions, cancellationToken)
             .ConfigureAwait(false);
+        return ReadLicense(payload, _options.PublicKeyPem);
+    }
+
+    /// <summary>
+    /// Turns a licence reply into a result, checking its signature against publicKeyPem first.
+    /// HttpRenewalClient reads the licence inside a paid order status through this same check.
+    /// </summary>
+    internal static LicenseValidationResult ReadLicense(LicenseResponse? payload, string? publicKeyPem)
+    {
         if (payload == null)
         {
             return LicenseValidationResult.Invalid("empty_response");
         }
 
-        if (!VerifySignature(payload))
+        if (!VerifySignature(payload, publicKeyPem))
         {
             return LicenseValidationResult.Invalid("signature_invalid");
         }
@@ -122,10 +131,10 @@ public sealed class HttpLicenseClient : ILicenseClient
         return LicenseValidationResult.Success(payload.Token!, expiresAt, heartbeat);
     }
 
-    private bool VerifySignature(LicenseResponse payload)
+    private static bool VerifySignature(LicenseResponse payload, string? publicKeyPem)
     {
         // A missing key or signature fails closed rather than skipping the check.
-        if (string.IsNullOrWhiteSpace(_options.PublicKeyPem) || string.IsNullOrWhiteSpace(payload.Signature))
+        if (string.IsNullOrWhiteSpace(publicKeyPem) || string.IsNullOrWhiteSpace(payload.Signature))
         {
             return false;
         }
@@ -133,7 +142,7 @@ public sealed class HttpLicenseClient : ILicenseClient
         try
         {
             using var rsa = RSA.Create();
-            rsa.ImportFromPem(_options.PublicKeyPem);
+            rsa.ImportFromPem(publicKeyPem);
             var canonical = Canonicalize(payload);
             var signature = Convert.FromBase64String(payload.Signature);
             return rsa.VerifyData(Encoding.UTF8.GetBytes(canonical), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
@@ -184,7 +193,7 @@ public sealed class HttpLicenseClient : ILicenseClient
     /// A missing field arrives as false, null or 0, which the checks above treat as a failure or as
     /// the 60-second floor.
     /// </summary>
-    private sealed record LicenseResponse(
+    internal sealed record LicenseResponse(
         [property: JsonPropertyName("valid")] bool Valid,
         [property: JsonPropertyName("token")] string? Token,
         [property: JsonPropertyName("expires_at")] string? ExpiresAt,
