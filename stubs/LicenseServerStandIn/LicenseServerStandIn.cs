@@ -14,6 +14,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using QRCoder;
 
@@ -76,6 +77,9 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
             License = new LicenseReply(true, token, expiresAt, 300, null, Convert.ToBase64String(signature))
         };
     }
+
+    /// <summary>Completes once the host is asked to stop (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -90,7 +90,7 @@ public sealed class LicenseManager : ILicenseService, IAsyncDisposable
     }
 
     /// <summary>
-    /// A valid answer is adopted and stored. A failed one (a client exception counts as
+    /// A valid answer is stored and adopted (a store failure throws). A failed one (a client exception counts as
     /// network_error) leaves an authorised licence alone and otherwise records its reason.
     /// </summary>
     public async Task<LicenseValidationResult> ActivateAsync(string activationCode, CancellationToken cancellationToken)
@@ -187,7 +187,10 @@ public sealed class LicenseManager : ILicenseService, IAsyncDisposable
             return;
         }
 
-        try { await AdoptAsync(result, cancellationToken).ConfigureAwait(false); }
+        // A confirmed licence stays in force this run even when the cache cannot be rewritten.
+        var state = new LicenseState(result.Token, result.ExpiresAt, _clock.UtcNow);
+        Confirm(state, result.HeartbeatInterval);
+        try { await _store.SaveAsync(state, cancellationToken).ConfigureAwait(false); }
         catch (Exception error) when (!cancellationToken.IsCancellationRequested)
         {
             Log($"LicenseCacheSaveFailed: {error.GetType().Name}");
@@ -233,16 +236,21 @@ public sealed class LicenseManager : ILicenseService, IAsyncDisposable
     }
 
     /// <summary>
-    /// Takes a valid result as the confirmed state, then stores it; a store failure throws after the
-    /// state has changed.
+    /// Stores a valid result, then takes it as the confirmed state; a store failure throws and
+    /// leaves the state as it was.
     /// </summary>
     private async Task AdoptAsync(LicenseValidationResult result, CancellationToken cancellationToken)
     {
         var state = new LicenseState(result.Token, result.ExpiresAt, _clock.UtcNow);
-        _failures = 0;
-        if (result.HeartbeatInterval is { } interval) _serverInterval = interval;
-        SetState(state, confirmed: true);
         await _store.SaveAsync(state, cancellationToken).ConfigureAwait(false);
+        Confirm(state, result.HeartbeatInterval);
+    }
+
+    private void Confirm(LicenseState state, TimeSpan? heartbeatInterval)
+    {
+        _failures = 0;
+        if (heartbeatInterval is { } interval) _serverInterval = interval;
+        SetState(state, confirmed: true);
     }
 
     private void SetState(LicenseState state, bool confirmed)
