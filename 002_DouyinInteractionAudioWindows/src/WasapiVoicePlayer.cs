@@ -59,7 +59,7 @@ public sealed class WasapiVoicePlayer : IAudioPlayer, IAsyncDisposable, IAudioPl
     }
 
     public async Task PrepareAsync(
-        string outputDeviceId,
+        string? outputDeviceId,
         float volume,
         IReadOnlyList<string> files,
         CancellationToken token)
