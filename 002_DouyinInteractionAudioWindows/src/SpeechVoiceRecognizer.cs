@@ -140,7 +140,8 @@ public sealed class SpeechVoiceRecognizer(Action<string>? diagnostic = null) : I
         var session = _session;
         // Cleared first, so the handlers of the closing session raise nothing more.
         _session = null;
-        if (session is not null) await Task.Run(session.Close).ConfigureAwait(false);
+        if (session is null) return;
+        await Task.Run(session.Close).ConfigureAwait(false);
         diagnostic?.Invoke("voice-recognizer: stopped");
     }
 
