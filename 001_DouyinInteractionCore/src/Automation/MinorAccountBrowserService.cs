@@ -168,26 +168,19 @@ public sealed class MinorAccountBrowserService(AppPaths paths, MinorAccountConfi
         return false;
     }
 
-    public async Task<bool> ShowBrowserAsync()
-    {
-        if (_page is not { IsClosed: false } page) return false;
-        try
-        {
-            await windowController.ShowAsync(page).ConfigureAwait(false);
-            return true;
-        }
-        catch (PlaywrightException)
-        {
-            return false;
-        }
-    }
+    public Task<bool> ShowBrowserAsync() => ActOnWindowAsync(windowController.ShowAsync);
 
-    public async Task<bool> HideBrowserAsync()
+    public Task<bool> HideBrowserAsync() => ActOnWindowAsync(windowController.HideAsync);
+
+    /// <summary>
+    /// False while the browser is not running or when the window cannot be reached.
+    /// </summary>
+    private async Task<bool> ActOnWindowAsync(Func<IPage, Task> action)
     {
         if (_page is not { IsClosed: false } page) return false;
         try
         {
-            await windowController.HideAsync(page).ConfigureAwait(false);
+            await action(page).ConfigureAwait(false);
             return true;
         }
         catch (PlaywrightException)
