@@ -118,7 +118,8 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public async Task HeartbeatToleratesMaxConsecutiveNetworkFailuresAndObeysInvalidAtOnce()
     {
-        // Per call: 1 ok, 2-3 fail, 4 ok (resets the count), 5-7 fail, 8 ok, 9 disabled.
+        // Per call: 1 ok, 2-3 fail (an HTTP error status, an empty reply), 4 ok (resets the count),
+        // 5-7 fail, 8 ok, 9 disabled.
         var ok = LicenseValidationResult.Success("t", Now.AddDays(30), TimeSpan.FromMinutes(5));
         var observed = new List<(bool, string?)>();
         var tenCalls = new TaskCompletionSource();
@@ -130,6 +131,8 @@ public sealed class LicensingTests : IDisposable
             return call switch
             {
                 1 or 4 or 8 => ok,
+                2 => LicenseValidationResult.Invalid("http_error"),
+                3 => LicenseValidationResult.Invalid("empty_response"),
                 9 or 10 => LicenseValidationResult.Invalid("disabled"),
                 _ => throw new HttpRequestException("offline"),
             };

@@ -158,23 +158,32 @@ public sealed class LicenseManager : ILicenseService, IAsyncDisposable
         : HeartbeatAsync(cancellationToken);
 
     /// <summary>
-    /// A client exception is a network failure. A confirmed licence survives up to
-    /// options.MaxConsecutiveFailures of them in a row; the next one, or any failure before the
-    /// server has confirmed the token, turns it unauthorised with network_error. An answer resets the
-    /// count, and an invalid one turns it unauthorised at once with the server's reason. The stored
-    /// cache is rewritten only with confirmed states.
+    /// A client exception, an HTTP error status (http_error) or an empty reply (empty_response) is a
+    /// network failure. A confirmed licence survives up to options.MaxConsecutiveFailures of them in a
+    /// row; the next one, or any failure before the server has confirmed the token, turns it
+    /// unauthorised with network_error. An answer resets the count, and an invalid one turns it
+    /// unauthorised at once with the server's reason. The stored cache is rewritten only with
+    /// confirmed states.
     /// </summary>
     private async Task HeartbeatAsync(CancellationToken cancellationToken)
     {
         LicenseValidationResult result;
+        string? failure = null;
         try
         {
             result = await _client.HeartbeatAsync(_state.Token!, _fingerprint.GetDeviceFingerprint(),
                 _options.ClientVersion, _options.SessionId, cancellationToken).ConfigureAwait(false);
+            if (result.Reason is "http_error" or "empty_response") failure = result.Reason;
         }
         catch (Exception error) when (!cancellationToken.IsCancellationRequested)
         {
-            Log($"LicenseHeartbeatFailed: {error.GetType().Name}; consecutive={_failures + 1}");
+            failure = error.GetType().Name;
+            result = LicenseValidationResult.Invalid("network_error");
+        }
+
+        if (failure is not null)
+        {
+            Log($"LicenseHeartbeatFailed: {failure}; consecutive={_failures + 1}");
             if (++_failures > _options.MaxConsecutiveFailures || !_confirmed)
                 SetState(_state with { LastReason = "network_error" }, confirmed: false);
             return;
