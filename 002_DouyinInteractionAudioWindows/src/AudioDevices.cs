@@ -10,13 +10,13 @@ namespace DouyinInteraction.Audio.Windows;
 public static class AudioDevices
 {
     /// <summary>
-    /// Active capture endpoints when input is true, else active render endpoints, as id and
-    /// friendly name.
+    /// The system default (id "", which Resolve opens as the default device) followed by the active
+    /// capture endpoints when input is true, else the active render endpoints, as id and friendly name.
     /// </summary>
     public static IReadOnlyList<AudioEndpoint> List(bool input)
     {
         using var enumerator = new MMDeviceEnumerator();
-        var endpoints = new List<AudioEndpoint>();
+        var endpoints = new List<AudioEndpoint> { new("", input ? "系统默认麦克风" : "系统默认输出设备") };
         foreach (var device in enumerator.EnumerateAudioEndPoints(input ? DataFlow.Capture : DataFlow.Render, DeviceState.Active))
         {
             using (device) endpoints.Add(new(device.ID, device.FriendlyName));
