@@ -61,7 +61,7 @@ public partial class App : Application
             // step with it.
             var store = new InstallationLicenseStore(Path.Combine(root, "license.dat"), environment.LicenseFile, log);
             var recovery = new DpapiLicenseRecoverySource(environment.LicenseFile, LicenseCacheLocations.ForInstallation(root), log);
-            var licenseClient = new HttpLicenseClient(new HttpClient(), new LicenseClientOptions(new Uri(settings.LicenseServerUrl), settings.LicensePublicKeyPem));
+            var licenseClient = new HttpLicenseClient(new HttpClient(), new LicenseClientOptions(new Uri(settings.LicenseServerUrl), ServerPublicKeys.LicensePem));
             _license = new LicenseManager(new LicenseManagerOptions(ClientVersion: version, SessionId: environment.SessionId),
                 licenseClient, store, recovery, fingerprint, new SystemClock(), log);
 
@@ -73,9 +73,9 @@ public partial class App : Application
             license.LicenseChanged += (_, _) => voice.SetAuthorization(license.IsAuthorized);
 
             _minor = new MinorInteractionEngine(environment.Paths, new MinorAccountBrowserServiceFactory(environment.Paths));
-            var renewal = new HttpRenewalClient(new HttpClient(), new RenewalClientOptions(new Uri(settings.RenewalServerUrl), settings.RenewalPublicKeyPem));
+            var renewal = new HttpRenewalClient(new HttpClient(), new RenewalClientOptions(new Uri(settings.RenewalServerUrl), ServerPublicKeys.RenewalPem));
             var update = new AppUpdateService(new HttpClient(), new UpdateServiceOptions(
-                settings.UpdateManifestUrl, version, settings.UpdatePublicKeyPem, AppContext.BaseDirectory,
+                settings.UpdateManifestUrl, version, ServerPublicKeys.UpdatePem, Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory),
                 Path.Combine(AppContext.BaseDirectory, "update.exe"),
                 Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, UpdateDefaults.MainExecutableName),
                 root, environment.LicenseFile));

@@ -4,19 +4,23 @@ using System.Text.Json;
 namespace DouyinInteraction.App;
 
 /// <summary>
-/// Server addresses and public keys, read from appsettings.json beside the executable. An empty key
-/// makes every signed reply fail its check, so nothing is authorised or installed without one.
+/// Server addresses, read from appsettings.json beside the executable.
 /// </summary>
 internal sealed record AppSettings(
     string LicenseServerUrl = "",
-    string LicensePublicKeyPem = "",
     string RenewalServerUrl = "",
-    string RenewalPublicKeyPem = "",
-    string UpdateManifestUrl = "",
-    string UpdatePublicKeyPem = "")
+    string UpdateManifestUrl = "")
 {
     public const string FileName = "appsettings.json";
 
     public static AppSettings Load(string path) =>
         File.Exists(path) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) ?? new() : new();
+}
+
+internal static class ServerPublicKeys
+{
+    // The servers' public keys are built into the program; an empty key trusts no answer.
+    public const string LicensePem = "";
+    public const string RenewalPem = "";
+    public const string UpdatePem = "";
 }
