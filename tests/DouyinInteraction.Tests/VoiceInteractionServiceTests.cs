@@ -85,6 +85,21 @@ public sealed class VoiceInteractionServiceTests : IAsyncLifetime
         Assert.True(_recognizer.Paused);
     }
 
+    [Fact]
+    public async Task CachedVectorsAndMatchesSurviveAReload()
+    {
+        var cache = new VectorReplyCache(_dir, "scope", null);
+        await cache.LoadAsync(CancellationToken.None);
+        cache.PutVector("v", [0.6f, 0.8f]);
+        cache.PutMatch("m", new(2, 0.9, "发货", "semantic"));
+        await cache.FlushAsync(CancellationToken.None);
+
+        var reloaded = new VectorReplyCache(_dir, "scope", _log.Enqueue);
+        await reloaded.LoadAsync(CancellationToken.None);
+        Assert.Equal([0.6f, 0.8f], reloaded.GetVector("v")!);
+        Assert.Equal(new(2, 0.9, "发货", "semantic"), reloaded.GetMatch("m"));
+    }
+
     private Task<bool> Deliver(string ruleKey) =>
         _voice.DeliverReplyAsync(new LiveComment("观众", "多久发货"), new ReplyMatch("答案", "发货", 1, "r", ["发货"], RuleKey: ruleKey), _sender, CancellationToken.None);
 

@@ -113,15 +113,16 @@ internal sealed class VectorReplyCache
             for (var index = stored.Length - 1; index >= 0 && retained.Count < Capacity; index--)
             {
                 var entry = stored[index];
-                // One bad entry rejects the whole file. Vectors must have unit length within 1e-3;
-                // for example, [0.6, 0.8] has norm 1.
-                if (entry.Key is null || entry.Vector is null || entry.Match is not null
-                    || entry.Vector.Length == 0 || entry.Vector.Any(value => !float.IsFinite(value))
-                    || Math.Abs(Math.Sqrt(entry.Vector.Sum(value => (double)value * value)) - 1) > 1e-3)
+                // One bad entry rejects the whole file. Each entry holds either a vector or a match
+                // decision. Vectors must have unit length within 1e-3; for example, [0.6, 0.8] has
+                // norm 1.
+                if (entry.Key is null || (entry.Vector is null) == (entry.Match is null)
+                    || entry.Vector is not null && (entry.Vector.Length == 0 || entry.Vector.Any(value => !float.IsFinite(value))
+                    || Math.Abs(Math.Sqrt(entry.Vector.Sum(value => (double)value * value)) - 1) > 1e-3))
                 {
                     throw new InvalidDataException("缓存条目版本、形状或范数无效");
                 }
-                retained.Add(entry with { Vector = (float[])entry.Vector.Clone() });
+                retained.Add(entry with { Vector = (float[]?)entry.Vector?.Clone() });
             }
             // Reversing restores file order, so a later duplicate of a key overwrites an earlier
             // one.

@@ -52,13 +52,13 @@ public sealed class UpdateProcessLauncher : IUpdateProcessLauncher
     {
         try
         {
-            _ = Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = fileName,
                 Arguments = arguments,
                 WorkingDirectory = workingDirectory,
                 UseShellExecute = false
-            });
+            })?.Dispose();
             return true;
         }
         catch { return false; }
@@ -86,6 +86,8 @@ public sealed class AppUpdateService : IUpdateService
             return UpdateCheckResult.NotConfigured(_options.CurrentVersion);
         UpdateManifest? manifest;
         try { manifest = await _httpClient.GetFromJsonAsync<UpdateManifest>(manifestUri, cancellationToken).ConfigureAwait(false); }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
+        catch (JsonException) { return UpdateCheckResult.Invalid(_options.CurrentVersion, "更新文件格式异常"); }
         catch { return UpdateCheckResult.NetworkError(_options.CurrentVersion); }
         if (manifest is null || !IsStructurallyValid(manifest)) return UpdateCheckResult.Invalid(_options.CurrentVersion, "更新文件格式异常");
         // The version comparison runs before the package and signature checks, so an older or

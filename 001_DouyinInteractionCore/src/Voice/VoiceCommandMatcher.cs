@@ -22,7 +22,7 @@ namespace DouyinInteraction.Core.Voice
                 foreach (string text in rule.Examples)
                 {
                     string text2 = Normalize(text);
-                    float[] item = await _encoder.EncodeAsync(text, token).ConfigureAwait(false);
+                    float[] item = await _encoder.EncodeAsync(text2, token).ConfigureAwait(false);
                     entries.Add(new VoiceCommandMatcher.Entry(rule, text2, item));
                 }
             }
