@@ -27,8 +27,8 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        // A window's async click handler that fails (a login without a live-room link, say) shows
-        // its message instead of ending the program.
+        // A window's async click handler whose failure it does not catch itself shows its message
+        // instead of ending the program.
         DispatcherUnhandledException += (_, args) =>
         {
             Program.Diagnostics.WriteCrash("Dispatcher", args.Exception);

@@ -140,15 +140,23 @@ public partial class MinorAccountsWindow : Window
 
     private async void LoginButton_Click(object sender, RoutedEventArgs e)
     {
-        // Saves first so that the engine sees current edits before the login window opens. If
-        // validation fails, the login does not start.
-        if (!await SaveCurrentAsync(false).ConfigureAwait(true)) return;
-        // Buttons carry the account Id in Tag. An empty Id means the click came from an unbound
-        // element and is ignored.
-        if (GetAccountId(sender) is not { Length: > 0 } id) return;
-        StatusText.Text = "正在打开登录窗口...";
-        await _engine.LoginAccountAsync(id, CancellationToken.None).ConfigureAwait(true);
-        await ReloadAsync().ConfigureAwait(true);
+        try
+        {
+            // Saves first so that the engine sees current edits before the login window opens. If
+            // validation fails, the login does not start.
+            if (!await SaveCurrentAsync(false).ConfigureAwait(true)) return;
+            // Buttons carry the account Id in Tag. An empty Id means the click came from an unbound
+            // element and is ignored.
+            if (GetAccountId(sender) is not { Length: > 0 } id) return;
+            StatusText.Text = "正在打开登录窗口...";
+            await _engine.LoginAccountAsync(id, CancellationToken.None).ConfigureAwait(true);
+            await ReloadAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "登录失败";
+            MessageBox.Show(this, ex.Message, "小号互动", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void ShowButton_Click(object sender, RoutedEventArgs e)
@@ -165,13 +173,28 @@ public partial class MinorAccountsWindow : Window
     {
         if (GetAccountId(sender) is not { Length: > 0 } id) return;
         if (MessageBox.Show(this, "确定移除这个小号吗？", "小号互动", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        await _engine.RemoveAccountAsync(id, CancellationToken.None).ConfigureAwait(true);
-        await ReloadAsync().ConfigureAwait(true);
+        try
+        {
+            await _engine.RemoveAccountAsync(id, CancellationToken.None).ConfigureAwait(true);
+            await ReloadAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "小号互动", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void SaveButton_Click(object sender, RoutedEventArgs e)
     {
-        await SaveCurrentAsync(true).ConfigureAwait(true);
+        try
+        {
+            await SaveCurrentAsync(true).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "保存失败";
+            MessageBox.Show(this, ex.Message, "小号互动", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
@@ -225,13 +248,13 @@ public partial class MinorAccountsWindow : Window
 
     /// <summary>
     /// Tries the invariant culture first and then the user's culture. With a decimal-comma culture,
-    /// "1,5" fails the invariant parse, because the comma is read as a group separator. It then
-    /// parses as 1.5 under the user's culture.
+    /// "1,5" fails the invariant parse, because no group separator is allowed. It then parses as
+    /// 1.5 under the user's culture.
     /// </summary>
     private static bool TryReadInterval(string? text, out double value)
     {
-        return double.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value)
-            || double.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value);
+        return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)
+            || double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value);
     }
 
     private static string GetAccountId(object sender)

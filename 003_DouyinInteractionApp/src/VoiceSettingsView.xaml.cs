@@ -16,7 +16,7 @@ namespace DouyinInteraction.App;
 
 public partial class VoiceSettingsView : UserControl
 {
-    private readonly CancellationTokenSource _lifetime = new();
+    private CancellationTokenSource _lifetime = new();
     private readonly VoiceInteractionService _voice;
     private readonly Func<Task> _reload;
     private readonly Func<Task<IReadOnlyList<ReplyRule>>> _loadReplies;
@@ -38,11 +38,20 @@ public partial class VoiceSettingsView : UserControl
         _voice.StatusChanged += VoiceStatusChanged;
         // Loaded fires again each time the control is re-attached to the tree. The flag keeps the
         // rows from being added a second time.
-        Loaded += async (_, _) => { if (!_loaded) await RunAsync(LoadAsync); };
+        Loaded += async (_, _) =>
+        {
+            // A re-shown control gets a new lifetime token and follows the voice status again.
+            if (_lifetime.IsCancellationRequested)
+            {
+                _lifetime = new();
+                _voice.StatusChanged += VoiceStatusChanged;
+                StatusText.Text = _voice.Status;
+            }
+            if (!_loaded) await RunAsync(LoadAsync);
+        };
         Unloaded += (_, _) =>
         {
-            // Unloaded cancels the lifetime token for good, and nothing here creates a new one.
-            // Later store calls that use it will be cancelled after the control is re-shown.
+            // Unloaded cancels the lifetime token; Loaded makes a new one when the control is re-shown.
             _lifetime.Cancel();
             _preview?.Cancel();
             _voice.StatusChanged -= VoiceStatusChanged;
