@@ -3,7 +3,7 @@ using System.IO;
 namespace DouyinInteraction.Core.Licensing;
 
 /// <summary>
-/// 审计计划 P0-3。写入耐久授权缓存后同步落到安装目录，保持既有激活入口和 Admin 可见副本。
+/// 写入耐久授权缓存后同步落到安装目录，保持既有激活入口和 Admin 可见副本。
 /// </summary>
 public sealed class InstallationLicenseStore : ILicenseStore
 {

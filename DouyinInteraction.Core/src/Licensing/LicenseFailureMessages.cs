@@ -1,6 +1,6 @@
 namespace DouyinInteraction.Core.Licensing;
 
-/// <summary>审计计划 P0-3。授权失败只描述授权域,不得暗示抖音小号登录状态。</summary>
+/// <summary>授权失败只描述授权域,不得暗示抖音小号登录状态。</summary>
 public static class LicenseFailureMessages
 {
     public static string Describe(LicenseState state)

@@ -2,7 +2,7 @@ using DouyinInteraction.Core.Platforms;
 
 namespace DouyinInteraction.Core.Licensing;
 
-/// <summary>审计计划 P0-3。授权状态来自服务端验签，不能因本机某个旧 token 校验通过而波及其他主体。</summary>
+/// <summary>授权状态来自服务端验签，不能因本机某个旧 token 校验通过而波及其他主体。</summary>
 public sealed record LicenseCacheLocation(string Label, string Path);
 public sealed record LicenseRecoveryCandidate(string SourceLabel, LicenseState State);
 
