@@ -11,9 +11,12 @@ internal sealed class PageFailureEvidence
 {
     internal sealed record Snapshot(DateTimeOffset CapturedAt, string Scope, string Reason, string Url, string Html, bool Truncated);
 
-    internal const int MaxSnapshots = 8; internal const int MaxBytes = 512 * 1024;
-    internal static readonly TimeSpan Cooldown = TimeSpan.FromMinutes(15); private static readonly SemaphoreSlim Gate = new(1, 1);
+    internal const int MaxSnapshots = 8;
+    internal const int MaxBytes = 512 * 1024;
+    internal static readonly TimeSpan Cooldown = TimeSpan.FromMinutes(15);
+    private static readonly SemaphoreSlim Gate = new(1, 1);
     private readonly string _directory;
+
     /// <summary>
     /// Builds a bounded outline of the page. Text is kept only when it exactly matches a listed UI
     /// label. Only allowlisted attributes with short values of word characters, spaces, colons,
@@ -63,14 +66,19 @@ internal sealed class PageFailureEvidence
   return { html: parts.join(''), truncated };
 }
 """;
-    public PageFailureEvidence(AppPaths paths) { _directory = Path.Combine(paths.BaseDirectory, "diagnostics", "page-evidence"); }
+
+    public PageFailureEvidence(AppPaths paths)
+    {
+        _directory = Path.Combine(paths.BaseDirectory, "diagnostics", "page-evidence");
+    }
 
     internal async Task CaptureAsync(IPage page, string scope, string reason)
     {
         try
         {
             await Gate.WaitAsync().ConfigureAwait(false);
-            Prepare(); var key = Hash(scope + "|" + reason)[..20];
+            Prepare();
+            var key = Hash(scope + "|" + reason)[..20];
             // Checks the cooldown before running the script, so a repeated failure within 15
             // minutes costs no page evaluation.
             if (Files().Any(f => f.Name.StartsWith(key + "-", StringComparison.Ordinal) && DateTime.UtcNow - f.LastWriteTimeUtc < Cooldown)) return;
@@ -82,39 +90,86 @@ internal sealed class PageFailureEvidence
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or JsonException) { }
         finally { if (Gate.CurrentCount == 0) Gate.Release(); }
     }
-    internal bool Save(Snapshot snapshot) { Gate.Wait(); try { Prepare(); return SaveLocked(snapshot, Hash(snapshot.Scope + "|" + snapshot.Reason)[..20]); } finally { Gate.Release(); } }
+
+    internal bool Save(Snapshot snapshot)
+    {
+        Gate.Wait();
+        try
+        {
+            Prepare();
+            return SaveLocked(snapshot, Hash(snapshot.Scope + "|" + snapshot.Reason)[..20]);
+        }
+        finally { Gate.Release(); }
+    }
+
     private bool SaveLocked(Snapshot snapshot, string prefix)
     {
         // The cooldown is measured from the snapshot's capture time, because file write times are
         // set to that value.
-        var existing = Files(); if (existing.Any(f => f.Name.StartsWith(prefix + "-", StringComparison.Ordinal) && snapshot.CapturedAt.UtcDateTime - f.LastWriteTimeUtc < Cooldown)) return false;
+        var existing = Files();
+        if (existing.Any(f => f.Name.StartsWith(prefix + "-", StringComparison.Ordinal) && snapshot.CapturedAt.UtcDateTime - f.LastWriteTimeUtc < Cooldown)) return false;
         // The file name ends with the hash of the redacted HTML, so an identical outline is never
         // stored twice under any key.
-        var redacted = DiagnosticRedactor.Redact(snapshot.Html); var hash = Hash(redacted); if (existing.Any(f => f.Name.Contains("-" + hash + ".json.gz", StringComparison.Ordinal))) return false;
+        var redacted = DiagnosticRedactor.Redact(snapshot.Html);
+        var hash = Hash(redacted);
+        if (existing.Any(f => f.Name.Contains("-" + hash + ".json.gz", StringComparison.Ordinal))) return false;
         // Caps the uncompressed JSON at 524288 bytes. Read enforces the same limit after
         // decompressing.
-        var redactedBytes = JsonSerializer.SerializeToUtf8Bytes(snapshot with { Html = redacted }); if (redactedBytes.Length > MaxBytes) return false;
+        var redactedBytes = JsonSerializer.SerializeToUtf8Bytes(snapshot with { Html = redacted });
+        if (redactedBytes.Length > MaxBytes) return false;
         // Keeps at most 7 older files, so the directory holds at most 8 after this write.
         foreach (var old in existing.OrderByDescending(f => f.LastWriteTimeUtc).Skip(MaxSnapshots - 1)) old.Delete();
         var path = Path.Combine(_directory, prefix + "-" + hash + ".json.gz");
         // CreateNew throws IOException rather than overwriting an existing file.
-        using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read)) using (var gzip = new GZipStream(output, CompressionLevel.Optimal)) gzip.Write(redactedBytes);
+        using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
+        using (var gzip = new GZipStream(output, CompressionLevel.Optimal))
+            gzip.Write(redactedBytes);
         File.SetLastWriteTimeUtc(path, snapshot.CapturedAt.UtcDateTime);
         return true;
     }
+
     internal IReadOnlyList<(string Name, Snapshot Snapshot)> Read()
     {
         // Decompression stops once 524288 bytes are exceeded, and that file is skipped. Name[..^8]
         // strips ".json.gz".
-        Gate.Wait(); try { Prepare(); var values = new List<(string, Snapshot)>(); foreach (var file in Files().OrderByDescending(f => f.LastWriteTimeUtc).Take(MaxSnapshots)) { try { using var stream = file.OpenRead(); using var gzip = new GZipStream(stream, CompressionMode.Decompress); using var raw = new MemoryStream(); var buffer = new byte[8192]; int n; while ((n = gzip.Read(buffer)) > 0) { raw.Write(buffer, 0, n); if (raw.Length > MaxBytes) break; } if (raw.Length <= MaxBytes && JsonSerializer.Deserialize<Snapshot>(raw.ToArray()) is { } s) values.Add((file.Name[..^8], s)); } catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or UnauthorizedAccessException) { } } return values; } finally { Gate.Release(); }
+        Gate.Wait();
+        try
+        {
+            Prepare();
+            var values = new List<(string, Snapshot)>();
+            foreach (var file in Files().OrderByDescending(f => f.LastWriteTimeUtc).Take(MaxSnapshots))
+            {
+                try
+                {
+                    using var stream = file.OpenRead();
+                    using var gzip = new GZipStream(stream, CompressionMode.Decompress);
+                    using var raw = new MemoryStream();
+                    var buffer = new byte[8192];
+                    int n;
+                    while ((n = gzip.Read(buffer)) > 0)
+                    {
+                        raw.Write(buffer, 0, n);
+                        if (raw.Length > MaxBytes) break;
+                    }
+                    if (raw.Length <= MaxBytes && JsonSerializer.Deserialize<Snapshot>(raw.ToArray()) is { } s) values.Add((file.Name[..^8], s));
+                }
+                catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or UnauthorizedAccessException) { }
+            }
+            return values;
+        }
+        finally { Gate.Release(); }
     }
+
     private void Prepare()
     {
         // Refuses the directory if it or any ancestor is a reparse point.
-        for (var d = new DirectoryInfo(_directory); d is not null; d = d.Parent) if (d.Exists && d.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Evidence directory must not be a link.");
+        for (var d = new DirectoryInfo(_directory); d is not null; d = d.Parent)
+            if (d.Exists && d.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Evidence directory must not be a link.");
         // Snapshots older than 7 days are deleted on every access.
-        Directory.CreateDirectory(_directory); foreach (var old in Files().Where(static f => DateTime.UtcNow - f.LastWriteTimeUtc > TimeSpan.FromDays(7))) old.Delete();
+        Directory.CreateDirectory(_directory);
+        foreach (var old in Files().Where(static f => DateTime.UtcNow - f.LastWriteTimeUtc > TimeSpan.FromDays(7))) old.Delete();
     }
+
     private FileInfo[] Files() => new DirectoryInfo(_directory).GetFiles("*.json.gz").Where(static f => !f.Attributes.HasFlag(FileAttributes.ReparsePoint)).ToArray();
     private static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 }
