@@ -61,7 +61,9 @@ public sealed class BgeReplyEncoder : IReplyEncoder, IDisposable
             }
             catch (Exception ex)
             {
-                _session?.Dispose(); _session = null; _initializationError = ex;
+                _session?.Dispose();
+                _session = null;
+                _initializationError = ex;
                 Status = $"本地语义模型不可用：{ex.Message}；仅保留安全的关键词匹配，请修复模型文件后重启";
                 throw new InvalidOperationException(Status, ex);
             }
@@ -181,7 +183,10 @@ public sealed class BgeReplyEncoder : IReplyEncoder, IDisposable
         _gate.Wait();
         try
         {
-            if (_disposed) return; _disposed = true; _session?.Dispose(); _session = null;
+            if (_disposed) return;
+            _disposed = true;
+            _session?.Dispose();
+            _session = null;
             Status = "本地语义模型已释放";
         }
         finally { _gate.Release(); }

@@ -8,7 +8,7 @@ internal static class ReplyVectors
     {
         // Only 512-length vectors with all finite components are accepted; other lengths are
         // rejected, not padded or truncated.
-        if (vector.Length != 512 || vector.Any(value => !float.IsFinite(value)))
+        if (vector.Length != BgeReplyEncoder.Dimensions || vector.Any(value => !float.IsFinite(value)))
             throw new InvalidDataException("无效的语义向量");
         var norm = Math.Sqrt(vector.Sum(value => (double)value * value));
         // A zero vector has no direction, so it is rejected instead of dividing by zero.

@@ -29,7 +29,7 @@ public static class SharedReplyEncoder
         {
             // The first Acquire after the count reaches zero builds a new session, and later calls
             // reuse it.
-            _encoder ??= new BgeReplyEncoder(null);
+            _encoder ??= new BgeReplyEncoder();
             _leases++;
             return new(_encoder);
         }
