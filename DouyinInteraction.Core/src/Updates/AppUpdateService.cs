@@ -67,8 +67,8 @@ public sealed class UpdateProcessLauncher : IUpdateProcessLauncher
 
 public sealed class AppUpdateService : IUpdateService
 {
-    private HttpClient _httpClient;
-    private UpdateServiceOptions _options;
+    private readonly HttpClient _httpClient;
+    private readonly UpdateServiceOptions _options;
     private readonly IUpdateProcessLauncher _launcher;
 
     public AppUpdateService(HttpClient httpClient, UpdateServiceOptions options, IUpdateProcessLauncher? launcher = null)
@@ -122,7 +122,7 @@ public sealed class AppUpdateService : IUpdateService
         // Each launch gets its own runner folder named with a 32-hex-digit GUID, so repeated
         // updates never share files.
         var tempDir = Path.Combine(_options.AppDirectory, "app_data", "updates", "runner-" + Guid.NewGuid().ToString("N"));
-        _ = Directory.CreateDirectory(tempDir);
+        Directory.CreateDirectory(tempDir);
         // An empty result means the updater path has no directory or no update.*.exe file was
         // found.
         var tempUpdaterPath = CopyUpdaterFiles(tempDir);
