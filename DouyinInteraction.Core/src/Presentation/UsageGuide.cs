@@ -26,11 +26,10 @@ public static class UsageGuide
         // heading and text, joined with spaces. A word never contains whitespace, so it cannot
         // match across the boundary between two of those pieces. OrdinalIgnoreCase folds case
         // only: "obs" finds "OBS", but a full-width "＃" does not find "#".
-        var matches = Topics.Where(topic => words.All(word =>
+        // ToArray fixes the result, so enumerating it again does not rerun the scan.
+        return Topics.Where(topic => words.All(word =>
             (topic.Title + " " + string.Join(" ", topic.Entries.Select(entry => entry.Heading + " " + entry.Text)))
             .Contains(word, StringComparison.OrdinalIgnoreCase))).ToArray();
-        // ToArray fixes the result, so enumerating it again does not rerun the scan.
-        return matches;
     }
 
     /// <summary>
