@@ -13,12 +13,12 @@ public sealed record PlatformEnvironment(
     public static PlatformEnvironment Create(string workspaceRoot, PlatformKind kind)
     {
         var platform = PlatformDescriptor.FromKind(kind);
-        var runtimeOnly = Path.Combine(workspaceRoot, "app_data");
-        var paths = Path.Combine(runtimeOnly, "platforms", platform.DirectoryName);
-        var licenseFile = Path.Combine(runtimeOnly, "license.dat");
+        var appData = Path.Combine(workspaceRoot, "app_data");
+        var platformDirectory = Path.Combine(appData, "platforms", platform.DirectoryName);
+        var licenseFile = Path.Combine(appData, "license.dat");
         // Creates only app_data, not the platform folder.
-        Directory.CreateDirectory(runtimeOnly);
-        return new PlatformEnvironment(platform, new AppPaths(paths), licenseFile, CreateDirectorySessionId(workspaceRoot));
+        Directory.CreateDirectory(appData);
+        return new PlatformEnvironment(platform, new AppPaths(platformDirectory), licenseFile, CreateDirectorySessionId(workspaceRoot));
     }
 
     public static string CreateDirectorySessionId(string workspaceRoot)
