@@ -1,5 +1,3 @@
-using System;
-
 namespace DouyinInteraction.Core.Models;
 
 public sealed record MinorAccountConfig

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace DouyinInteraction.Core.Models;
 
 public sealed record MinorInteractionStatus
