@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -76,7 +77,7 @@ public partial class MinorAccountsWindow : Window
     /// Placeholder used until settings load. Its MaxAccounts is carried into every save through the
     /// "with" copy in SaveCurrentAsync.
     /// </summary>
-    private MinorInteractionConfig _config = new(true, 30d, 90d, "", 5);
+    private MinorInteractionConfig _config = new();
 
     public MinorAccountsWindow(IMinorInteractionEngine engine)
     {
@@ -104,8 +105,8 @@ public partial class MinorAccountsWindow : Window
             var snapshot = await _engine.LoadSettingsAsync(CancellationToken.None).ConfigureAwait(true);
             _config = snapshot.Config;
             EnabledBox.IsChecked = _config.Enabled;
-            MinIntervalBox.Text = _config.MinIntervalSeconds.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-            MaxIntervalBox.Text = _config.MaxIntervalSeconds.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+            MinIntervalBox.Text = _config.MinIntervalSeconds.ToString("0", CultureInfo.InvariantCulture);
+            MaxIntervalBox.Text = _config.MaxIntervalSeconds.ToString("0", CultureInfo.InvariantCulture);
             FallbackUrlBox.Text = _config.FallbackLiveRoomUrl;
             CommentTextBox.Text = snapshot.CommentText;
             Accounts.Clear();
@@ -253,8 +254,8 @@ public partial class MinorAccountsWindow : Window
     /// </summary>
     private static bool TryReadInterval(string? text, out double value)
     {
-        return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)
-            || double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value);
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+            || double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
     }
 
     private static string GetAccountId(object sender)

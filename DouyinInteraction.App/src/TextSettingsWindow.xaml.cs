@@ -1,23 +1,25 @@
 using System.Windows;
+using System.Windows.Controls;
+using DouyinInteraction.Core.Ai;
 using DouyinInteraction.Core.Configuration;
 
 namespace DouyinInteraction.App;
 
 public partial class TextSettingsWindow : Window
 {
-    private readonly DouyinInteraction.Core.Ai.IAiGenerationService _aiGenerationService;
+    private readonly IAiGenerationService _aiGenerationService;
     private readonly TextSettingsKind _kind;
     private readonly CancellationTokenSource _generationCancellation = new();
 
     public TextSettingsWindow(
         TextSettingsKind kind,
         string currentText,
-        DouyinInteraction.Core.Ai.IAiGenerationService aiGenerationService)
+        IAiGenerationService aiGenerationService)
     {
         InitializeComponent();
         _kind = kind;
         _aiGenerationService = aiGenerationService;
-        EditorBox.Text = Core.Configuration.SettingsTextValidator.RemoveTemplateHints(currentText);
+        EditorBox.Text = SettingsTextValidator.RemoveTemplateHints(currentText);
         // Closing the window cancels any AI generation still running.
         Closed += (_, _) => _generationCancellation.Cancel();
         if (kind == TextSettingsKind.Script)
@@ -48,17 +50,17 @@ public partial class TextSettingsWindow : Window
             ProductNameBox.Focus();
             return;
         }
-        var button = (System.Windows.Controls.Button)sender;
+        var button = (Button)sender;
 
         // Disabled during generation so repeated clicks cannot start parallel requests.
         button.IsEnabled = false;
         button.Content = "生成中";
         try
         {
-            var request = new DouyinInteraction.Core.Ai.AiGenerationRequest(
+            var request = new AiGenerationRequest(
                 _kind == TextSettingsKind.Script
-                    ? DouyinInteraction.Core.Ai.AiGenerationKind.Script
-                    : DouyinInteraction.Core.Ai.AiGenerationKind.Reply,
+                    ? AiGenerationKind.Script
+                    : AiGenerationKind.Reply,
                 "",
                 productName,
                 new[] { productName },

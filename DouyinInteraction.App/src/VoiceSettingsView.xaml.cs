@@ -247,7 +247,7 @@ public partial class VoiceSettingsView : UserControl
             try
             {
                 StatusText.Text = "试听中（暂停识别）";
-                await using var player = new WasapiVoicePlayer(null);
+                await using var player = new WasapiVoicePlayer();
                 await player.PrepareAsync(_editor.OutputDeviceId, (float)_editor.Volume, [path], _preview.Token);
                 await player.PlayAsync(path, _preview.Token);
             }
@@ -261,7 +261,11 @@ public partial class VoiceSettingsView : UserControl
         });
     }
 
-    private void Stop_Click(object sender, RoutedEventArgs e) { _preview?.Cancel(); _voice.StopPlayback(); }
+    private void Stop_Click(object sender, RoutedEventArgs e)
+    {
+        _preview?.Cancel();
+        _voice.StopPlayback();
+    }
 
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
