@@ -15,7 +15,7 @@ public sealed class ReplyEditorRow : INotifyPropertyChanged
     private string _reply;
 
     public int SourceIndex { get; }
-    public string Intent { get; }
+    public string? Intent { get; }
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public ReplyEditorRow(ReplyRule rule, int sourceIndex)
