@@ -1,7 +1,7 @@
 namespace DouyinInteraction.Core.Voice;
 
 /// <summary>
-/// Raised as each audio playback starts, carrying a long value.
+/// Raised as each audio playback starts, carrying the Stopwatch timestamp of its first audible read.
 /// </summary>
 public interface IAudioPlaybackTelemetry
 {
